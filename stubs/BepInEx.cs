@@ -21,7 +21,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Logger = new Logging.ManualLogSource(info != null ? info.Name : GetType().Name);
+            Logger = new Logging.ManualLogSource(info.Name);
         }
 
         protected Logging.ManualLogSource Logger { get; }
@@ -32,12 +32,12 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data) => Log("Info", data);
 
@@ -46,7 +46,7 @@ namespace BepInEx.Logging
         // The line as BepInEx's console shows it: level, source, message.
         private void Log(string level, object data)
         {
-            Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+            Console.WriteLine("[" + level.PadRight(7) + ":" + sourceName + "] " + data);
         }
     }
 }

@@ -31,12 +31,12 @@ public sealed class PluginTests : IDisposable
         loader.SendMessage("Update");
     }
 
-    private Character Spawn(float maximum, float health)
+    private Humanoid Spawn(float maximum, float health)
     {
         GameObject creature = new GameObject();
         creatures.Add(creature);
         creature.AddComponent<ZNetView>();
-        Character character = creature.AddComponent<Humanoid>();
+        Humanoid character = creature.AddComponent<Humanoid>();
         creature.AddComponent<Tameable>();
         creature.AddComponent<BaseAI>();
         character.SetMaxHealth(maximum);
@@ -44,18 +44,22 @@ public sealed class PluginTests : IDisposable
         return character;
     }
 
-    private Character Tamed(float maximum, float health)
+    private Humanoid Tamed(float maximum, float health)
     {
-        Character character = Spawn(maximum, health);
+        Humanoid character = Spawn(maximum, health);
         character.GetComponent<Tameable>().Tame();
         return character;
     }
 
-    private static float Hit(Character character)
+    private static float Hit(Humanoid character, int times = 1)
     {
         HitData hit = new HitData();
         hit.m_damage.m_slash = 10f;
-        new Attack { m_character = (Humanoid)character }.ModifyDamage(hit, 1f);
+        Attack attack = new Attack { m_character = character };
+        for (int time = 0; time < times; time++)
+        {
+            attack.ModifyDamage(hit, 1f);
+        }
         return hit.m_damage.m_slash;
     }
 
@@ -125,13 +129,7 @@ public sealed class PluginTests : IDisposable
     public void TamedHitsAreScaledOnce()
     {
         Load();
-        Character tamed = Tamed(100f, 100f);
-        HitData hit = new HitData();
-        hit.m_damage.m_slash = 10f;
-        Attack attack = new Attack { m_character = (Humanoid)tamed };
-        attack.ModifyDamage(hit, 1f);
-        attack.ModifyDamage(hit, 1f);
-        Assert.Equal(3.5f, hit.m_damage.m_slash, 4);
+        Assert.Equal(3.5f, Hit(Tamed(100f, 100f), 2), 4);
         Assert.Equal(10f, Hit(Spawn(100f, 100f)));
     }
 
@@ -154,7 +152,7 @@ public sealed class PluginTests : IDisposable
     public void UnloadRestoresTheGame()
     {
         Load();
-        Character character = Tamed(100f, 100f);
+        Humanoid character = Tamed(100f, 100f);
         UnityEngine.Object.Destroy(loader);
         character.SetMaxHealth(50f);
         Assert.Equal(50f, character.GetMaxHealth());
