@@ -169,8 +169,7 @@ public sealed class Plugin : BaseUnityPlugin
         }
         // A creature counts as done only when the current marker is set and its saved maximum is
         // positive. Otherwise it is planned again, so a bad saved value gets rewritten.
-        float savedMaximum;
-        if (zdo.GetBool(Marker, false) && SavedMaximum(zdo, out savedMaximum))
+        if (zdo.GetBool(Marker, false) && SavedMaximum(zdo, out _))
         {
             return;
         }
@@ -341,8 +340,7 @@ public sealed class Plugin : BaseUnityPlugin
             {
                 return;
             }
-            object token;
-            if (adjusted.TryGetValue(__0, out token))
+            if (adjusted.TryGetValue(__0, out _))
             {
                 return;
             }
