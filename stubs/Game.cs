@@ -112,17 +112,11 @@ public class Tameable : MonoBehaviour
 
 public struct DamageTypes
 {
-    public float m_blunt;
     public float m_slash;
-    public float m_pierce;
-    public float m_fire;
 
     public void Modify(float multiplier)
     {
-        m_blunt *= multiplier;
         m_slash *= multiplier;
-        m_pierce *= multiplier;
-        m_fire *= multiplier;
     }
 }
 
